@@ -147,7 +147,17 @@ using GeneXus.Utils;
 				// private key in the machine key store rather than the user profile, so services
 				// under other accounts can use it. PersistKeySet keeps the key after this object
 				// is gone, and Exportable lets it be exported later.
-				X509Certificate2 certificado = new System.Security.Cryptography.X509Certificates.X509Certificate2(AV21ArchivoCertificadoArchivo, AV14Password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+				// A wrong password or a file that is not a certificate leaves the loop with the
+				// thumbprint empty, so cleanup still runs and the caller gets the "cannot access" error.
+				X509Certificate2 certificado;
+				try
+				{
+					certificado = new System.Security.Cryptography.X509Certificates.X509Certificate2(AV21ArchivoCertificadoArchivo, AV14Password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+				}
+				catch ( System.Security.Cryptography.CryptographicException )
+				{
+					break;
+				}
 				X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(StoreName.My, StoreLocation.LocalMachine);
 				// A store failure is caught and recorded, and the code goes on. The certificate
 				// data is still read and the certificate row is still inserted. Only the file
@@ -194,8 +204,8 @@ using GeneXus.Utils;
 				break;
 			}
 			pr_default.close(0);
-			// The insert runs only when a thumbprint was read. If the row is missing, the loop
-			// never runs, the thumbprint stays empty, and the caller gets the "cannot access"
+			// The insert runs only when a thumbprint was read. If the row is missing or its file
+			// can't be opened, the thumbprint stays empty, and the caller gets the "cannot access"
 			// error with nothing inserted.
 			if ( ! String.IsNullOrEmpty(StringUtil.RTrim( AV16CertificadoThumbPrint)) )
 			{

@@ -72,7 +72,7 @@ public class ImportarCertificados3Tests
 	}
 
 	[Fact]
-	public void MissingFileRowIsAnErrorAndInsertsNothing( )
+	public void MissingFileRowOrWrongPasswordIsAnErrorAndInsertsNothing( )
 	{
 		bool error;
 		string message, thumbprint;
@@ -80,6 +80,10 @@ public class ImportarCertificados3Tests
 		Assert.True(error);
 		Assert.Equal("No se puede acceder al certificado", message);
 		Assert.Equal("", thumbprint);
+		StoreFile(2);
+		new importarcertificados3(CallerContext()).execute(2, 1, "mala", out error, out message, out thumbprint);
+		Assert.True(error);
+		Assert.Equal("No se puede acceder al certificado", message);
 		Assert.Equal(0L, Certificates(2));
 	}
 
