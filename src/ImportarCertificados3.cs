@@ -233,7 +233,7 @@ using GeneXus.Utils;
 				if ( (pr_default.getStatus(2) == 1) )
 				{
 					context.Gx_err = 1;
-					Gx_emsg = (String)(context.GetMessage( "GXM_noupdate", ""));
+					Gx_emsg = context.GetMessage( "GXM_noupdate", "");
 				}
 				else
 				{
@@ -282,15 +282,15 @@ using GeneXus.Utils;
          AV8CertificadoSubject = "";
          AV9CertificadoEmisor = "";
          // DateTime.MinValue is the blank value for the dates until a certificate is read.
-         AV10CertificadoFechaInicio = (DateTime)(DateTime.MinValue);
-         AV11CertificadoFechaFin = (DateTime)(DateTime.MinValue);
+         AV10CertificadoFechaInicio = DateTime.MinValue;
+         AV11CertificadoFechaFin = DateTime.MinValue;
          AV12CertificadoSerialNumber = "";
          A354CertificadoThumbPrint = "";
          A345CertificadoSubject = "";
          A350CertificadoEmisor = "";
-         A346CertificadoFechaInicio = (DateTime)(DateTime.MinValue);
-         A347CertificadoFechaFin = (DateTime)(DateTime.MinValue);
-         A491CertificadoFechaFinReal = (DateTime)(DateTime.MinValue);
+         A346CertificadoFechaInicio = DateTime.MinValue;
+         A347CertificadoFechaFin = DateTime.MinValue;
+         A491CertificadoFechaFinReal = DateTime.MinValue;
          A351CertificadoSerialNumber = "";
          Gx_emsg = "";
          // Only cursor 0 returns data. Its buffers are the single-element arrays above, so each
