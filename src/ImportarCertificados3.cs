@@ -80,7 +80,6 @@ using GeneXus.Utils;
          executePrivate();
          aP3_error=this.AV19error;
          aP4_FEError=this.AV18FEError;
-         aP5_CertificadoThumbPrint=this.AV16CertificadoThumbPrint;
          return AV16CertificadoThumbPrint ;
       }
 
@@ -270,7 +269,6 @@ using GeneXus.Utils;
 
 		public override void initialize( )
 		{
-         scmdbuf = "";
          P00BW2_A586ArchivoCertificadoId = new short[1] ;
          P00BW2_A1EmpresaId = new long[1] ;
          P00BW2_A582ArchivoCertificadoError = new string[] {""} ;
@@ -314,10 +312,8 @@ using GeneXus.Utils;
 		private short A586ArchivoCertificadoId ;
 		private short A583ArchivoCertificadoOk ;
 		private short A348CertificadoActivo ;
-		private int GX_INS57 ;
 		private long AV17empresaID ;
 		private long A1EmpresaId ;
-		private string scmdbuf ;
 		private string Gx_emsg ;
 		private short[] P00BW2_A586ArchivoCertificadoId ;
 		private long[] P00BW2_A1EmpresaId ;
@@ -347,9 +343,6 @@ using GeneXus.Utils;
 		private IGxDataStore dsCouldAPP ;
 		private IGxDataStore dsDefault ;
 		private IDataStoreProvider pr_default ;
-		private bool aP3_error ;
-		private string aP4_FEError ;
-		private string aP5_CertificadoThumbPrint ;
 }
 
 public class importarcertificados3__default : GeneXus.Data.NTier.DataStoreHelperBase, GeneXus.Data.NTier.IDataStoreHelper
