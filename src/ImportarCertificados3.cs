@@ -13,7 +13,7 @@ using GeneXus.Utils;
 		/// <summary>
 		/// Runs inside the caller's context. The caller owns the connections and the transaction.
 		/// </summary>
-		public importarcertificados3( GeneXus.Application.IGxContext context )
+		public importarcertificados3( IGxContext context )
 		{
 			this.context = context;
 			IsMain = false;
@@ -151,13 +151,13 @@ using GeneXus.Utils;
 				X509Certificate2 certificado;
 				try
 				{
-					certificado = new System.Security.Cryptography.X509Certificates.X509Certificate2(AV21ArchivoCertificadoArchivo, AV14Password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+					certificado = new X509Certificate2(AV21ArchivoCertificadoArchivo, AV14Password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 				}
 				catch ( System.Security.Cryptography.CryptographicException )
 				{
 					break;
 				}
-				X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(StoreName.My, StoreLocation.LocalMachine);
+				X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
 				// A store failure is caught and recorded, and the code goes on. The certificate
 				// data is still read and the certificate row is still inserted. Only the file
 				// row's Ok and Error fields show the failure.
@@ -293,7 +293,7 @@ using GeneXus.Utils;
          Gx_emsg = "";
          // Only cursor 0 returns data. Its buffers are the single-element arrays above, so each
          // fetch overwrites element 0.
-         pr_default = new DataStoreProvider(context, new GeneXus.Programs.importarcertificados3__default(),
+         pr_default = new DataStoreProvider(context, new importarcertificados3__default(),
             new Object[][] {
                 new Object[] {
                P00BW2_A586ArchivoCertificadoId, P00BW2_A1EmpresaId, P00BW2_A582ArchivoCertificadoError, P00BW2_A583ArchivoCertificadoOk, P00BW2_A585ArchivoCertificadoArchivo
@@ -345,7 +345,7 @@ using GeneXus.Utils;
 		private IDataStoreProvider pr_default ;
 }
 
-public class importarcertificados3__default : GeneXus.Data.NTier.DataStoreHelperBase, GeneXus.Data.NTier.IDataStoreHelper
+public class importarcertificados3__default : DataStoreHelperBase, IDataStoreHelper
 {
 	public ICursor[] getCursors( )
 	{
