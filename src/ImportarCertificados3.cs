@@ -304,7 +304,6 @@ using GeneXus.Utils;
                }
             }
          );
-         /* GeneXus formulas */
          context.Gx_err = 0;
 		}
 
